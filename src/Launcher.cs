@@ -302,8 +302,6 @@ public class Launcher : MonoBehaviour
     private void RegistrerOn()
     {
         Registrer.SetActive(true);
-        _player.Account_Name = Create_Account_Name.text;
-        _player.Account_Password = Create_Account_Password.text;
     }
     public void ButtonRegistrer()
     {
@@ -321,6 +319,8 @@ public class Launcher : MonoBehaviour
         _player.Account_Code = "#" + Digit_1 + Digit_2 + Digit_3 + Digit_4 + Digit_5 + Digit_6 + Digit_7 + Digit_8 + Digit_9 + Digit_10;
 
         Registrer.SetActive(false);
+        _player.Account_Name = Create_Account_Name.text;
+        _player.Account_Password = Create_Account_Password.text;
         _player.SavePlayer();
         AfterStart();
     }

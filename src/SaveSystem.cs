@@ -10,6 +10,7 @@ public class SaveSystem
         BinaryFormatter formatter = new BinaryFormatter();
 
         string path = "C:/Users/Public/VelraRix/player.rzz";
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
         FileStream stream = new FileStream(path, FileMode.Create);
 
         PlayerData data = new PlayerData(player);

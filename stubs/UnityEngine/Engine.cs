@@ -43,7 +43,6 @@ namespace UnityEngine
     {
         public string name;
         public Transform transform;
-        private bool Active = true;
         private readonly List<Component> Components = new List<Component>();
 
         public GameObject(string name)
@@ -52,8 +51,8 @@ namespace UnityEngine
             transform = AddComponent<Transform>();
         }
 
-        public bool activeSelf => Active;
-        public void SetActive(bool value) => Active = value;
+        public bool activeSelf { get; private set; } = true;
+        public void SetActive(bool value) => activeSelf = value;
 
         public T GetComponent<T>() => (T)(object)Components.Find(c => c is T);
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

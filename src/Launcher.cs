@@ -75,9 +75,9 @@ public class Launcher : MonoBehaviour
         _player.LoadPlayer();
 
 
-        IsLogin = _player.IsLogin;
+        IsLogin = _player.IsLogin || IsLogged;
 
-        if (_player.IsLogin)
+        if (IsLogin)
         {
             Account_Image.SetActive(true);
         }
@@ -173,6 +173,12 @@ public class Launcher : MonoBehaviour
         UnityWebRequest versionRequest = UnityWebRequest.Get(Version_Url);
         yield return versionRequest.SendWebRequest();
 
+        if (versionRequest.result != UnityWebRequest.Result.Success)
+        {
+            Kb.text = versionRequest.error;
+            yield break;
+        }
+
         using (MemoryStream versionZipStream = new MemoryStream(versionRequest.downloadHandler.data))
         using (ZipArchive versionArchive = new ZipArchive(versionZipStream))
         {
@@ -216,6 +222,12 @@ public class Launcher : MonoBehaviour
         string filePath = Path.Combine(Temp_Path, "VelraRix-Test.zip");
         www.downloadHandler = new DownloadHandlerFile(filePath);
         yield return www.SendWebRequest();
+
+        if (www.result != UnityWebRequest.Result.Success)
+        {
+            Kb.text = www.error;
+            yield break;
+        }
 
         ZipFile.ExtractToDirectory(Temp_Path + ("/VelraRix-Test.zip"), Temp_Path);
 
@@ -342,6 +354,11 @@ public class Launcher : MonoBehaviour
     public void DeleteData()
     {
         File.Delete(File_DataPath);
+        _player.Account_Name = "";
+        _player.Account_Password = "";
+        _player.Account_Code = "";
+        _player.IsLogin = false;
+        IsLogged = false;
         _player.SavePlayer();
         AfterStart();
     }

@@ -62,6 +62,13 @@ public class SpiritSanctuary : MonoBehaviour
         www.downloadHandler = new DownloadHandlerFile(Path1);
         yield return www.SendWebRequest();
 
+        if (www.result != UnityWebRequest.Result.Success)
+        {
+            Download_Button.enabled = true;
+            Progress_Text.text = "Download Game : " + www.error;
+            yield break;
+        }
+
         ZipFile.ExtractToDirectory(Path1, "C:/Users/Public/VelraRix");
         File.Delete(Path1);
         File.Delete("C:/Users/Public/VelraRix/ApplyPatch.bat");

@@ -105,13 +105,16 @@ public class JobTests : IDisposable
         PlayerLoop.Run(10);
     }
 
-    private void SignUpAndLogIn()
+    private void SignUpAndLogIn(bool remember = true)
     {
         Start();
         Launcher.Create_Account_Name.text = Launcher.Account_Name.text = "alice";
         Launcher.Create_Account_Password.text = Launcher.Account_Password.text = "pw";
         Click(Launcher.ButtonRegistrer);
-        Click(Launcher.Toogle);
+        if (remember)
+        {
+            Click(Launcher.Toogle);
+        }
         Click(Launcher.ButtonLogin);
     }
 
@@ -159,7 +162,7 @@ public class JobTests : IDisposable
     [Fact]
     public void LogInShowsTheAccountAndIsRemembered()
     {
-        SignUpAndLogIn();
+        SignUpAndLogIn(false);
         Assert.True(Launcher.Account_Image.activeSelf);
         Assert.Equal(("alice", "pw", Player.Account_Code, "0.0.1"), (Launcher.User_Name.text, Launcher.User_Password.text, Launcher.User_Code.text, Launcher.Launcher_Version.text));
         Launcher.Account_Password.text = "wrong";
@@ -167,6 +170,7 @@ public class JobTests : IDisposable
         Assert.True(Launcher.Mex_Error_Account.activeSelf);
         Assert.False(Launcher.Login_Button.activeSelf);
 
+        SignUpAndLogIn();
         Start();
         Assert.True(Launcher.Account_Image.activeSelf);
     }
@@ -187,6 +191,9 @@ public class JobTests : IDisposable
         SignUpAndLogIn();
         Assert.Equal("Current Version.", Launcher.Kb.text);
         Assert.True(Launcher.Button_Games.activeSelf);
+        Server.Files.Remove("/version.zip");
+        Start();
+        Assert.Contains("404", Launcher.Kb.text);
 
         Serve("0.0.2");
         Start();
@@ -199,11 +206,14 @@ public class JobTests : IDisposable
     public void UpdateDownloadsThenAppliesOnTheNextStart()
     {
         Lay("DeleteFiles.bat");
-        Server.Files["/VelraRix-Test.zip"] = Server.Zip(("VelraRix-Test/RMLauncher.bat", Program),
+        byte[] update = Server.Zip(("VelraRix-Test/RMLauncher.bat", Program),
             ("VelraRix-Test/UnityDll.zip", Server.Zip(("UnityEngine.dll", Program))),
             ("VelraRix-Test/VelraRixProgram_Data/sharedassets0.assets.resS.zip", Server.Zip(("sharedassets0.assets.resS", Program))));
         Serve("0.0.2");
         SignUpAndLogIn();
+        Click(Launcher.StartDownload);
+        Assert.True(Launcher.Kb.text.Contains("404") && !PlayerLoop.Quitting);
+        Server.Files["/VelraRix-Test.zip"] = update;
         Click(Launcher.StartDownload);
         Assert.True(Launcher.Loading.gameObject.activeSelf && PlayerLoop.Quitting && Ran("DeleteFiles.bat"));
         Assert.True(File.Exists("Temp/VelraRix-Test/UnityEngine.dll") && File.Exists("Temp/VelraRix-Test/VelraRixProgram_Data/sharedassets0.assets.resS"));
@@ -240,13 +250,13 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void DeleteDataWritesTheSaveAgainFromThePlayer()
+    public void DeleteDataClearsTheAccountAndOpensRegistrer()
     {
-        Start();
-        Player.Account_Name = "bob";
+        SignUpAndLogIn();
         Click(Launcher.DeleteData);
-        Assert.Equal("bob", SaveSystem.LoadPlayer().Account_Name);
-        Assert.True(Launcher.Login.activeSelf);
+        PlayerData data = SaveSystem.LoadPlayer();
+        Assert.Equal(("", "", "", false), (data.Account_Name, data.Account_Password, data.Account_Code, data.IsLogin));
+        Assert.True(Launcher.Registrer.activeSelf);
     }
 
     [Fact]
@@ -269,7 +279,8 @@ public class JobTests : IDisposable
         Game.Download();
         Assert.False(Game.Download_Button.enabled);
         PlayerLoop.Run(1.5);
-        Assert.True(Game.Progress_Bar.value > 0);
+        Assert.True(Game.Progress_Bar.value > 0 && Game.Download_Button.enabled);
+        Assert.Contains("404", Game.Progress_Text.text);
 
         Server.Files["/SpiritSanctuary.zip"] = Server.Zip(("SpiritSanctuary/Spirit Sanctuary.exe", Program), ("ApplyPatch.bat", Program));
         Click(Game.Download);

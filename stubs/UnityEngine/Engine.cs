@@ -120,7 +120,7 @@ namespace UnityEngine
         public int height;
     }
 
-    // A fixed desktop size; there is no window to resize.
+    // No window: a fixed desktop size.
     public static class Screen
     {
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };

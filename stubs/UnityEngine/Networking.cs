@@ -10,13 +10,31 @@ namespace UnityEngine.Networking
         private static readonly HttpClient Client = new HttpClient();
         private string Url;
         public DownloadHandler downloadHandler = new DownloadHandler();
+        public Result result;
+        public string error;
+
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest { Url = uri };
 
-        public UnityWebRequestAsyncOperation SendWebRequest() => new UnityWebRequestAsyncOperation { Task = downloadHandler.Receive(Client.GetByteArrayAsync(Url)) };
+        public UnityWebRequestAsyncOperation SendWebRequest() => new UnityWebRequestAsyncOperation { Task = Send() };
+
+        private async Task Send()
+        {
+            try
+            {
+                await downloadHandler.Receive(Client.GetByteArrayAsync(Url));
+                result = Result.Success;
+            }
+            catch (HttpRequestException e)
+            {
+                result = e.StatusCode == null ? Result.ConnectionError : Result.ProtocolError;
+                error = e.Message;
+            }
+        }
     }
 
-    // Done once the body is in memory, or written to the file for DownloadHandlerFile.
+    // Done once the body is in memory (or in the file of a DownloadHandlerFile), or the request failed.
     public class UnityWebRequestAsyncOperation : YieldInstruction
     {
         internal Task Task;

@@ -155,7 +155,7 @@ public class Launcher : MonoBehaviour
             _player.New_Launcher = false;
             _player.SavePlayer();
 
-            System.Diagnostics.Process proces = System.Diagnostics.Process.Start(Path.Combine(_player.Initial_Path, "RMLauncher.bat"));
+            System.Diagnostics.Process.Start(Path.Combine(_player.Initial_Path, "RMLauncher.bat"));
             Application.Quit();
         }
         else
@@ -245,7 +245,7 @@ public class Launcher : MonoBehaviour
         _player.Version_Launcher = Latest_Version;
         _player.SavePlayer();
 
-        System.Diagnostics.Process proces = System.Diagnostics.Process.Start(_player.Initial_Path + "/DeleteFiles.bat");
+        System.Diagnostics.Process.Start(_player.Initial_Path + "/DeleteFiles.bat");
 
         Application.Quit();
     }

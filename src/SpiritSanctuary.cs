@@ -58,8 +58,8 @@ public class SpiritSanctuary : MonoBehaviour
     IEnumerator DownloadGame()
     {
         UnityWebRequest www = UnityWebRequest.Get(Download_Url);
-        string Path1 = "C:/Users/Public/VelraRix/SpiritSanctuary.zip";
-        www.downloadHandler = new DownloadHandlerFile(Path1);
+        string Zip_Path = "C:/Users/Public/VelraRix/SpiritSanctuary.zip";
+        www.downloadHandler = new DownloadHandlerFile(Zip_Path);
         yield return www.SendWebRequest();
 
         if (www.result != UnityWebRequest.Result.Success)
@@ -69,8 +69,8 @@ public class SpiritSanctuary : MonoBehaviour
             yield break;
         }
 
-        ZipFile.ExtractToDirectory(Path1, "C:/Users/Public/VelraRix");
-        File.Delete(Path1);
+        ZipFile.ExtractToDirectory(Zip_Path, "C:/Users/Public/VelraRix");
+        File.Delete(Zip_Path);
         File.Delete("C:/Users/Public/VelraRix/ApplyPatch.bat");
 
         Progress_Bar.value = Progress_Bar.maxValue;
